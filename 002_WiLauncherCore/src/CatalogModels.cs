@@ -45,3 +45,25 @@ internal static class LauncherJson
     public static readonly System.Text.Json.JsonSerializerOptions Options =
         new(System.Text.Json.JsonSerializerDefaults.Web);
 }
+
+/// <summary>
+/// The active installed copy of a game, as GetInstalled reads it from the install receipt.
+/// Two reads of the same receipt compare equal.
+/// </summary>
+public sealed record InstalledGame(
+    string GameId,
+    string Version,
+    string ContentDirectory,
+    string ExecutablePath,
+    string SavesDirectory)
+{
+    public string Sha256 { get; init; } = "";
+}
+
+/// <summary>
+/// One install step with its byte counts; Percent runs from 0 to 100, as in SelfUpdateProgress.
+/// </summary>
+public sealed record InstallProgress(string Stage, long BytesReceived, long TotalBytes)
+{
+    public double Percent => TotalBytes > 0 ? Math.Clamp(BytesReceived * 100d / TotalBytes, 0d, 100d) : 0d;
+}
