@@ -1,0 +1,8 @@
+namespace WiLauncher.StandIn;
+
+public static class AccountRoutes
+{
+    public static void Map(WebApplication app)
+    {
+    }
+}
