@@ -44,7 +44,6 @@ using Media = System.Windows.Media;
 using Rgba32 = SixLabors.ImageSharp.PixelFormats.Rgba32;
 using ImagesImage = SixLabors.ImageSharp.Image;
 using ImagesImage2 = SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>;
-using ImagesDecoder = SixLabors.ImageSharp.Formats.DecoderOptions;
 using ImagesWebp = SixLabors.ImageSharp.Formats.Webp.WebpEncoder;
 using ImagesProcessing = SixLabors.ImageSharp.Processing;
 using ImagesMetadata = SixLabors.ImageSharp.Metadata.Profiles;
@@ -60,19 +59,20 @@ public partial class MainWindow : Window
         if(data.Length>AvatarLimit) throw new InvalidDataException("Plik jest za duży. Maksymalnie 5 MB.");
         try
         {
-            // The format is detected from the file's content, not its extension.
-            var type=ImagesImage.DetectFormat(data).DefaultMimeType;
+            // The format is detected from the file's content, not its extension. Data that no
+            // decoder recognises gives null, which is reported like an unknown format.
+            var type=ImagesImage.DetectFormat(data)?.DefaultMimeType??throw new SixLabors.ImageSharp.UnknownImageFormatException("");
             if(type is not ("image/png" or "image/jpeg" or "image/webp")) throw new InvalidDataException("Wybierz zdjęcie PNG, JPEG lub WebP.");
-            var info=ImagesImage.Identify(data);
+            var info=ImagesImage.Identify(data)??throw new SixLabors.ImageSharp.UnknownImageFormatException("");
             if(info.Width<128 || info.Height<128) throw new InvalidDataException("Zdjęcie musi mieć co najmniej 128 × 128 px.");
             // The cast to long keeps the pixel count from overflowing int; for example, 50000 ×
             // 50000 is 2.5 billion, which int cannot hold.
             if((long)info.Width*info.Height>100_000_000L) throw new InvalidDataException("Zdjęcie ma zbyt dużą rozdzielczość. Wybierz mniejszy plik.");
             // Metadata is kept here because AutoOrient below reads the EXIF orientation. Images
-            // wider or taller than 2048 are decoded scaled down to fit within 2048 × 2048, which
-            // keeps memory bounded.
-            ImagesDecoder options=new(){SkipMetadata=false,MaxFrames=1,TargetSize=info.Width>2048 || info.Height>2048 ? new(2048,2048) : null};
-            var image=ImagesImage.Load<Rgba32>(options,data);
+            // wider or taller than 2048 are scaled down after decoding to fit within 2048 × 2048,
+            // which keeps the editor's memory bounded.
+            var image=ImagesImage.Load<Rgba32>(data);
+            if(info.Width>2048 || info.Height>2048) image.Mutate(context=>context.Resize(new ResizeOptions{Size=new(2048,2048),Mode=ImagesProcessing.ResizeMode.Max}));
             // Applies the EXIF rotation so the crop editor shows the photo upright.
             image.Mutate(context=>ImagesProcessing.AutoOrientExtensions.AutoOrient(context));
             return image;
@@ -155,9 +155,23 @@ public partial class MainWindow : Window
         // the rest of the window.
         viewport.KeyDown+=(_,e)=>{double step=Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)?12:3; switch(e.Key){case Key.Left:crop.OffsetX-=step;break;case Key.Right:crop.OffsetX+=step;break;case Key.Up:crop.OffsetY-=step;break;case Key.Down:crop.OffsetY+=step;break;case Key.OemPlus: case Key.Add:crop.Zoom+=.05;break;case Key.OemMinus: case Key.Subtract:crop.Zoom-=.05;break;default:return;}crop.Zoom=Math.Clamp(crop.Zoom,1,3);Clamp();e.Handled=true;};
         save.Click+=async(_,_)=>await SaveAvatarCrop(crop);
-        ShowModal(true,()=>save.Focus());
+        // Closing the modal by any path releases the crop's pixels and preview and forgets it.
+        ShowModal(true,()=>{avatarCrop?.Dispose();avatarCrop=null;});
         // Set after ShowModal, so focus goes back to the avatar trigger when the modal closes.
         modalReturnFocus=owner.Trigger;
+        void Clamp()
+        {
+            // The preview scale still holds the zoom applied last, so a crop.Zoom that differs from it
+            // was set by the keys and moves the slider; otherwise the slider moved and sets crop.Zoom.
+            var (scale,move)=MotionTransform(picture);
+            if(crop.Zoom!=scale.ScaleX) zoom.Value=crop.Zoom; else crop.Zoom=zoom.Value;
+            // Each offset may move the scaled picture at most until its edge meets the square's
+            // edge, so the square stays covered.
+            double limitX=Math.Max(0,(crop.Source.Width*crop.BaseScale*crop.Zoom-crop.Side)/2), limitY=Math.Max(0,(crop.Source.Height*crop.BaseScale*crop.Zoom-crop.Side)/2);
+            crop.OffsetX=Math.Clamp(crop.OffsetX,-limitX,limitX); crop.OffsetY=Math.Clamp(crop.OffsetY,-limitY,limitY);
+            scale.ScaleX=scale.ScaleY=crop.Zoom; move.X=crop.OffsetX; move.Y=crop.OffsetY;
+            zoomLabel.Text=$"Zbliżenie · {crop.Zoom.ToString("0.0",System.Globalization.CultureInfo.GetCultureInfo("pl-PL"))}×";
+        }
     }
     static byte[] ExportAvatar(AvatarCrop crop)
     {
@@ -175,7 +189,7 @@ public partial class MainWindow : Window
         using var clone=crop.Source.Clone(context=>context.Crop(new(x,y,side,side)).Resize(512,512));
         // Strips EXIF, ICC and XMP, so the upload carries only pixels.
         clone.Metadata.ExifProfile=null; clone.Metadata.IccProfile=null; clone.Metadata.XmpProfile=null;
-        using var output=new MemoryStream(); clone.Save(output,new ImagesWebp{Quality=90,FileFormat=SixLabors.ImageSharp.Formats.Webp.WebpFileFormatType.Lossy,SkipMetadata=true}); return output.ToArray();
+        using var output=new MemoryStream(); clone.Save(output,new ImagesWebp{Quality=90,FileFormat=SixLabors.ImageSharp.Formats.Webp.WebpFileFormatType.Lossy}); return output.ToArray();
     }
     void AvatarProgress(AvatarVisual owner,double progress)
     {

@@ -386,7 +386,7 @@ public partial class MainWindow {
         }
     }
 
-    private static (ScaleTransform Scale, TranslateTransform Offset) MotionTransform(FrameworkElement element) {
+    private static (ScaleTransform scale, TranslateTransform transform) MotionTransform(FrameworkElement element) {
         // Reuses the existing group only when it is exactly an unfrozen scale followed by an
         // unfrozen translate. Otherwise it replaces the whole RenderTransform and centres the
         // origin.

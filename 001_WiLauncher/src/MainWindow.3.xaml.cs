@@ -35,7 +35,7 @@ public partial class MainWindow
   /// fully round; colour arguments are theme resource keys, not colour values.
   /// </summary>
   static Border Pill(string caption, string color = "Ink2", string background = "Subtle")
-    => new()
+    => new Border
     {
       Child = Text(caption, 10, color, FontWeights.Medium),
       CornerRadius = new CornerRadius(999),
@@ -48,7 +48,7 @@ public partial class MainWindow
   /// resolved through Brush.
   /// </summary>
   static Border IconTile(string name, string color = "Ink2", string background = "Subtle")
-    => new()
+    => new Border
     {
       Width = 36,
       Height = 36,
@@ -100,7 +100,7 @@ public partial class MainWindow
     status.Children.Add(gameBadge);
     var actions = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
     installButton = Button("Pobierz grę", StartInstall);
-    playButton = Button("Graj", () => OpenWesterowo());
+    playButton = Button("Graj", () => Launch(false));
     foreach (var button in new[] { installButton, playButton })
     {
       button.MinWidth = 124;
@@ -112,7 +112,7 @@ public partial class MainWindow
     cancelButton = new Button { Content = "Anuluj pobieranie", MinHeight = 44, Margin = new Thickness(0, 0, 10, 4) };
     // Cancel only signals the current token source; when no download is running the field is null
     // and the click does nothing.
-    cancelButton.Click += (_, _) => { cancelSource?.Cancel();  };
+    cancelButton.Click += (_, _) => { CancelDownload();  };
     actions.Children.Add(cancelButton);
     var viewDetails = LinkButton("O grze", ShowGameDetails);
     viewDetails.SetResourceReference(FrameworkElement.StyleProperty, "SecondaryButton");
@@ -184,7 +184,7 @@ public partial class MainWindow
     version.Children.Add(catalogDetail);
     // The content is swapped for 12px text so the label is smaller than the default button
     // caption.
-    catalogCheck = Button("Sprawdź aktualizacje", () => CheckCatalog(), false);
+    catalogCheck = Button("Sprawdź aktualizacje", () => LoadCatalog(false), false);
     catalogCheck.Content = Text("Sprawdź aktualizacje", 12, "Ink");
     catalogCheck.Margin = new Thickness(0);
     catalogCheck.Padding = new Thickness(8, 9, 8, 9);
@@ -223,9 +223,9 @@ public partial class MainWindow
     libraryShortcuts = new UniformGrid { Columns = 3, Margin = new Thickness(0, 0, 0, 0) };
     offlineButton = QuickTile("bot","Partia z botami","Graj z komputerem, bez logowania.",() => OpenOfflineGame(null));
     libraryShortcuts.Children.Add(offlineButton);
-    filesButton = QuickTile("folder","Twoje pliki","Gra i zapisy pod ręką.",() => ShowGameFilesPage());
+    filesButton = QuickTile("folder","Twoje pliki","Gra i zapisy pod ręką.",() => { ShowGameFiles(); return Task.CompletedTask; });
     libraryShortcuts.Children.Add(filesButton);
-    var settings = QuickTile("settings","Ustawienia gry","Aktualizacje i pliki WigoPoly.",() => ShowSettingsPage());
+    var settings = QuickTile("settings","Ustawienia gry","Aktualizacje i pliki WigoPoly.",() => { ShowGameOptions(); return Task.CompletedTask; });
     // Overrides QuickTile's margin so the last tile in the row has no 14px right gap.
     settings.Margin = new Thickness(0,0,0,18);
     libraryShortcuts.Children.Add(settings);

@@ -129,7 +129,7 @@ public partial class MainWindow : Window
     /// Automatic checks are silent: they never show the Checking phase, and their errors leave the
     /// previous phase and message untouched. Manual checks show both progress and failure.
     /// </summary>
-    private async Task CheckLauncherUpdate(bool automatic)
+    private async Task CheckLauncherUpdate(bool automatic = false)
     {
         // Refuses to run while another stage is active or a version is staged, so launcherRelease
         // cannot change under a download or restart.
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
     {
         libraryHeroCard = libraryCrewCard = libraryVersionCard = libraryActivityCard = null;
         libraryCrew = libraryShortcuts = null;
-        libraryCrewButton = libraryDashboard = null;
+        libraryCrewButton = null; libraryDashboard = null;
         heroVersion = libraryRecentText = libraryRecentTime = null;
         libraryCrewKey = "";
     }

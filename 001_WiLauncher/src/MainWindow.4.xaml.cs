@@ -436,5 +436,27 @@ namespace WiLauncher
             // mode.
             login.Focus();
         }
+
+        /// <summary>
+        /// Replaces the sign-in form with the recovery key returned after register or recover. The
+        /// dialog can be left only through its button, so the key is not dismissed by accident, and
+        /// closing clears the key box.
+        /// </summary>
+        private void ShowRecoveryKey(string recoveryKey)
+        {
+            ModalBody.Children.Clear();
+            ModalBody.Children.Add(Text("Zapisz klucz odzyskiwania", 22, "Ink", FontWeights.Medium));
+            var intro = Text("Ten klucz pozwoli odzyskać konto, gdy zapomnisz hasła. Zapisz go w bezpiecznym miejscu — nie pokażemy go ponownie.", 13, "Ink3");
+            intro.Margin = new Thickness(0, 12, 0, 4);
+            ModalBody.Children.Add(intro);
+            ModalBody.Children.Add(FieldLabel("Klucz odzyskiwania"));
+            var key = new TextBox { Text = recoveryKey, IsReadOnly = true, FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 15) };
+            AutomationProperties.SetName(key, "Klucz odzyskiwania");
+            ModalBody.Children.Add(key);
+            ModalBody.Children.Add(SocialActions(
+                Button("Kopiuj klucz", () => { Clipboard.SetText(recoveryKey); SetStatus("Klucz odzyskiwania skopiowany.", false); return Task.CompletedTask; }, false),
+                Button("Klucz zapisany", () => { CloseModal(false); return Task.CompletedTask; }, true)));
+            ShowModal(false, () => key.Clear());
+        }
     }
 }

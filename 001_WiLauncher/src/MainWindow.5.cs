@@ -166,7 +166,7 @@ public partial class MainWindow : System.Windows.Window
             if (args.Contains("--smoke-window-frame")) await WindowFrameSmoke(destination);
             if (args.Contains("--smoke-variant-b")) await VariantBSmoke(destination);
             if (args.Contains("--smoke-motion")) await MotionSmoke(destination);
-            if (args.Contains("--smoke-download")) await DownloadSmoke(destination);
+            if (args.Contains("--smoke-download")) await QaDownloadSmoke(destination);
             page = "library";
             RenderPage();
             await Capture(destination, "01-library.png");

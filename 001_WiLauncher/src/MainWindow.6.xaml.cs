@@ -120,8 +120,8 @@ public partial class MainWindow : Window
         /// A new crop starts unzoomed and centred, on a 280-unit square.
         /// </summary>
         public double Zoom = 1, OffsetX, OffsetY, Side = 280;
-        public Point? DragStart;
-        public Point DragOffset;
+        public bool Dragging;
+        public double DragX, DragY;
         public byte[]? Encoded;
 
         /// <summary>

@@ -163,9 +163,9 @@ public partial class MainWindow
         var metrics = new UniformGrid { Columns = 3, Margin = new Thickness(0, 14, 0, 0) };
         // Each call returns a cell and hands back, through out parameters, the label and value
         // blocks that RefreshDownloadPanel rewrites on every pass.
-        metrics.Children.Add(Metric(out downloadSizeLabel, out downloadSizeValue, "Pobrano"));
-        metrics.Children.Add(Metric(out downloadSpeedLabel, out downloadSpeedValue, "Szybkość"));
-        metrics.Children.Add(Metric(out downloadEtaLabel, out downloadEtaValue, "Pozostało"));
+        metrics.Children.Add(StatCell(out downloadSizeLabel, out downloadSizeValue, "Pobrano"));
+        metrics.Children.Add(StatCell(out downloadSpeedLabel, out downloadSpeedValue, "Szybkość"));
+        metrics.Children.Add(StatCell(out downloadEtaLabel, out downloadEtaValue, "Pozostało"));
         panel.Children.Add(metrics);
 
         // The panel starts collapsed and appears only through SetDownloadSurface, once the phase

@@ -208,11 +208,11 @@ public partial class MainWindow
             Width = 1360; Height = 940;
             SelfUpdateSmokeClick(launcherUpdateAction, "retry real download");
             var observedStages = new HashSet<string>();
-            // Ready alone is not enough: the wait also requires the ready marker file inside the
-            // stage directory, which is written only when staging has completed.
+            // Ready alone is not enough: the wait also requires the stage receipt stage.json inside
+            // the stage directory, which is written only when staging has completed.
             await SelfUpdateSmokeWait(() =>
                 launcherUpdatePhase == LauncherUpdatePhase.Ready && stagedLauncher is not null &&
-                File.Exists(Path.Combine(stagedLauncher.StageDirectory, ".wilauncher-launcher-update.ready")),
+                File.Exists(Path.Combine(stagedLauncher.StageDirectory, "stage.json")),
                 "retry and complete verified staging", 150);
             SelfUpdateSmokeReady(fixture);
             SelfUpdateSmokeRequire(!Directory.EnumerateFiles(stagedLauncher!.StageDirectory, "*.ready").Any(),

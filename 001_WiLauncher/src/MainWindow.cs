@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     /// </summary>
     static void AvatarSmokeExport(byte[] bytes, byte expectedGray, string label)
     {
-        AvatarSmokeCheck(SixLabors.ImageSharp.Image.DetectFormat(bytes).DefaultMimeType == "image/webp", $"{label} did not export WebP");
+        AvatarSmokeCheck(SixLabors.ImageSharp.Image.DetectFormat(bytes)?.DefaultMimeType == "image/webp", $"{label} did not export WebP");
         using var exported = SixLabors.ImageSharp.Image.Load<Rgba32>(bytes);
         AvatarSmokeCheck(exported.Width == 512 && exported.Height == 512, $"{label} did not export 512 by 512 pixels");
         var center = exported[256, 256];
@@ -182,8 +182,8 @@ public partial class MainWindow : Window
         if (!compact) stack.Children.Add(retry);
         // The hover overlay fades in only when no upload is running; leaving always fades it out,
         // so it never sticks visible.
-        trigger.MouseEnter += (_, _) => { if (!avatarUploading) BeginAnimation(overlay, UIElement.OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(MotionMs())) { EasingFunction = MotionEase() }); };
-        trigger.MouseLeave += (_, _) => BeginAnimation(overlay, UIElement.OpacityProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(MotionMs())) { EasingFunction = MotionEase() });
+        trigger.MouseEnter += (_, _) => { if (!avatarUploading) overlay.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimationUsingKeyFrames { KeyFrames = { new SplineDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(MotionMs(MotionEnabled ? "DurFast" : "DurReduced"))), EaseOut) } }); };
+        trigger.MouseLeave += (_, _) => overlay.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimationUsingKeyFrames { KeyFrames = { new SplineDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(MotionMs(MotionEnabled ? "DurFast" : "DurReduced"))), EaseOut) } });
         trigger.Click += (_, _) => { if (!avatarUploading) _ = PickAndUploadAvatar(); };
         var dropOutline = new Ellipse { Width = size, Height = size, HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top, Stroke = Theme.Brush("LineStrong"), StrokeThickness = 2,
@@ -231,6 +231,45 @@ public partial class MainWindow : Window
             stack.Children.Add(help);
         }
         return stack;
+
+        // Without a path, the system picker asks for a PNG, JPEG or WebP file, and cancelling it
+        // does nothing. The file's content is checked later by SelectAvatar.
+        async Task PickAndUploadAvatar(string? file = null)
+        {
+            if (file is null)
+            {
+                var picker = new Microsoft.Win32.OpenFileDialog { Title = "Wybierz zdjęcie profilowe", Filter = "Zdjęcia PNG, JPEG lub WebP|*.png;*.jpg;*.jpeg;*.webp" };
+                if (picker.ShowDialog(this) != true) return;
+                file = picker.FileName;
+            }
+            await SelectAvatar(visual, file);
+        }
+
+        // The menu item only reveals the confirmation; its "Usuń zdjęcie" button, shown with it,
+        // removes the photo.
+        async Task DeleteAvatar()
+        {
+            if (confirm.Visibility != Visibility.Visible) { confirm.Visibility = Visibility.Visible; return; }
+            confirm.Visibility = Visibility.Collapsed;
+            await RemoveAvatarPhoto(visual);
+        }
+
+        // A drag shows the dashed outline and a copy effect only for one acceptable image while
+        // no upload is running.
+        void DropAvatar(DragEventArgs e, Ellipse outline)
+        {
+            var accepted = !avatarUploading && DroppedAvatarFile(e) is not null;
+            e.Effects = accepted ? DragDropEffects.Copy : DragDropEffects.None;
+            outline.Visibility = accepted ? Visibility.Visible : Visibility.Collapsed;
+            e.Handled = true;
+        }
+
+        static void ClearAvatarDrop(Ellipse outline) => outline.Visibility = Visibility.Collapsed;
+
+        // Exactly one dropped file with a PNG, JPEG or WebP extension, else null.
+        static string? DroppedAvatarFile(DragEventArgs e) =>
+            e.Data.GetData(DataFormats.FileDrop) is string[] { Length: 1 } files
+            && System.IO.Path.GetExtension(files[0]).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".webp" ? files[0] : null;
     }
 
     /// <summary>

@@ -102,7 +102,7 @@ public partial class MainWindow : Window
     private LauncherUpdateRelease? launcherRelease;
     private StagedLauncherUpdate? stagedLauncher;
     private LauncherUpdatePhase launcherUpdatePhase = LauncherUpdatePhase.Checking;
-    private SelfUpdateProgress launcherTransfer = new();
+    private SelfUpdateProgress? launcherTransfer;
     private CancellationTokenSource? launcherDownloadCancel;
     private Task? launcherDownloadTask;
     private bool launcherChecking;

@@ -113,7 +113,7 @@ public static class Bot
         if (v.Phase == Phase.Debt) return v.Debt!.player != actor ? null : FindTrade(v, actor, true) ?? action("rescue");
         if (v.Active != actor) return null;
         if (v.Phase == Phase.Purchase) return action(Budget(v, actor, v.Purchase!.Value) >= v.Economy.fields[v.Purchase.Value].price ? "buy" : "decline");
-        if (v.Phase is not (Phase.PreRoll or Phase.ExtraRoll or Phase.AfterMove)) return null;
+        if (v.Phase is not (Phase.BeforeRoll or Phase.ExtraRoll or Phase.AfterMove)) return null;
         int funds = me.cash - Reserve(v, actor);
         // The cheapest mortgaged field that fits within spare funds is redeemed first, one per
         // decision.
@@ -218,7 +218,7 @@ public static class Bot
         if (!AffordableTrade(v, terms, actor, trade.other)) return null;
         return trade;
     }
-    static bool ManagementPhase(Phase phase) => phase is Phase.PreRoll or Phase.ExtraRoll or Phase.AfterMove;
+    static bool ManagementPhase(Phase phase) => phase is Phase.BeforeRoll or Phase.ExtraRoll or Phase.AfterMove;
     static BotDecision? FinishManagement(PublicView v, int actor, int funds, bool hard)
     {
         var me = v.Players[actor];
