@@ -7,6 +7,7 @@
  * downloads use their own semaphore, so they do not wait behind commands. Any 401 wipes the
  * session and raises `Changed`.
  */
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;

@@ -48,7 +48,8 @@ public partial class MainWindow
             catalogLoading = false;
             RefreshLibraryStatus();
         }
-        await AutoUpdate();
+        // Not awaited: a check ends when the catalogue is read, not when an update has installed.
+        _ = AutoUpdate();
     }
 
     /// <summary>
@@ -137,7 +138,8 @@ public partial class MainWindow
     /// <summary>
     /// Online play asks the account server for a one-time ticket and needs a signed-in account, so
     /// a signed-out click opens the sign-in dialog instead. When the game exits, the library is
-    /// refreshed and a waiting automatic update may start.
+    /// refreshed and a waiting automatic update may start. Failures reach the caller, which the
+    /// library buttons show through Run.
     /// </summary>
     private async Task Launch(bool offline, IReadOnlyList<string>? gameArguments = null)
     {
@@ -146,23 +148,14 @@ public partial class MainWindow
             OpenAuth("login");
             return;
         }
-        busy = true;
+        SetStatus(offline ? "Uruchamiamy partię z botami…" : "Łączymy z serwerem gry…");
+        var process = offline
+            ? await engine.LaunchOfflineAsync(GameId, gameArguments ?? [])
+            : await engine.LaunchOnlineAsync(GameId, endpoint, await client.Ticket(), gameArguments ?? []);
+        process.EnableRaisingEvents = true;
+        process.Exited += (_, _) => Dispatcher.InvokeAsync(() => { RefreshLibraryStatus(); _ = AutoUpdate(); });
+        SetStatus(offline ? "Partia z botami wystartowała. Miłej gry!" : "WigoPoly zostało uruchomione. Miłej gry!");
         RefreshLibraryStatus();
-        try
-        {
-            SetStatus(offline ? "Uruchamiamy partię z botami…" : "Łączymy z serwerem gry…");
-            var process = offline
-                ? await engine.LaunchOfflineAsync(GameId, gameArguments ?? [])
-                : await engine.LaunchOnlineAsync(GameId, endpoint, await client.Ticket(), gameArguments ?? []);
-            process.EnableRaisingEvents = true;
-            process.Exited += (_, _) => Dispatcher.InvokeAsync(() => { RefreshLibraryStatus(); _ = AutoUpdate(); });
-            SetStatus(offline ? "Partia z botami wystartowała. Miłej gry!" : "WigoPoly zostało uruchomione. Miłej gry!");
-        }
-        finally
-        {
-            busy = false;
-            RefreshLibraryStatus();
-        }
     }
 
     private Task OpenOfflineGame(IReadOnlyList<string>? gameArguments) => Launch(true, gameArguments);

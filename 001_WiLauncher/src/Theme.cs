@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
-using System.Windows.Shapes;
 
 namespace WiLauncher;
 
@@ -63,7 +62,7 @@ internal static class Theme
     public static FrameworkElement Icon(string name, double size, Brush? brush = null) => new Viewbox
     {
         Width = size, Height = size, IsHitTestVisible = false,
-        Child = new Path
+        Child = new System.Windows.Shapes.Path
         {
             Data = Geometry.Parse(icons[name]), Width = 24, Height = 24, Stroke = brush ?? Brush("Ink"), StrokeThickness = 2,
             StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round
