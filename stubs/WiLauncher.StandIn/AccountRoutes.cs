@@ -5,9 +5,10 @@
  * characters, valid until logout. A wrong password is a 403, never a 401, because any 401 ends
  * the launcher's session. Commands follow the account's nextSequence, an id already applied is
  * answered again as applied, and a refused command is a 200 with ok false and the snapshot, so
- * the launcher stops resending it. Pictures must be WebP: the stand-in has no image encoder, so a
- * real PNG or JPEG is refused with a message saying so. Tickets are random and redeemed by
- * nothing here. Friends see a signed-in player as online or away, an invisible one as offline.
+ * the launcher stops resending it. A picture must be a real PNG, JPEG or WebP; the stand-in has no
+ * image converter, so it keeps the bytes as sent (the launcher sends WebP). Tickets are random
+ * and redeemed by nothing here. Friends see a signed-in player as online or away, an invisible
+ * one as offline.
  */
 using System.Security.Cryptography;
 
@@ -76,7 +77,8 @@ public static class AccountRoutes
                 profile = Profile(accounts[r.Key], r.Value == "friends" ? Presence(accounts[r.Key]) : "offline")
             }).ToArray(),
             invites = Array.Empty<object>(),
-            progress = (object?)null
+            // Nothing here plays games, so every player stays a new one with the starting pawn.
+            progress = new { level = 1, games = 0, wins = 0, intoLevel = 0, toNext = 100, equipped = "classic", unlocked = new[] { "classic" } }
         };
 
         IResult Reply(Account account, string error = "") =>
@@ -262,10 +264,8 @@ public static class AccountRoutes
             var bytes = buffer.ToArray();
             var span = bytes.AsSpan();
             var webp = bytes.Length >= 16 && span[..4].SequenceEqual("RIFF"u8) && span[8..12].SequenceEqual("WEBP"u8) && span[12..15].SequenceEqual("VP8"u8);
-            if (!webp)
-                return span.StartsWith(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }) || span.StartsWith(new byte[] { 0xFF, 0xD8, 0xFF })
-                    ? Error(415, "Serwer zastępczy zapisuje tylko zdjęcia WebP.")
-                    : Error(415, "Plik nie jest zdjęciem PNG, JPEG ani WebP.");
+            if (!webp && !span.StartsWith(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }) && !span.StartsWith(new byte[] { 0xFF, 0xD8, 0xFF }))
+                return Error(415, "Plik nie jest zdjęciem PNG, JPEG ani WebP.");
             lock (gate)
             {
                 // The account is looked up again: the session may have ended during the upload.
