@@ -126,7 +126,7 @@ public partial class MainWindow
             phase = DownloadPhase.Failed;
             failure = Friendly(error);
         }
-        installing = busy = false;
+        installing = false;
         downloadCancel = null;
         cancel.Dispose();
         FinishDownload(phase, failure);
@@ -253,8 +253,11 @@ internal static class Game
         {
             layer = new Image { Tag = name, IsHitTestVisible = false };
             RenderOptions.SetBitmapScalingMode(layer, BitmapScalingMode.HighQuality);
-            // Above the first child (the built-in artwork) and below the banner's title.
-            panel.Children.Insert(Math.Min(1, panel.Children.Count), layer);
+            // Above the first child (the built-in artwork) and below the banner's title; the logo
+            // also lies above the game artwork.
+            var index = Math.Min(1, panel.Children.Count);
+            if (name == "game-logo") index += panel.Children.OfType<Image>().Count(image => image.Tag as string == "game-artwork");
+            panel.Children.Insert(index, layer);
         }
         layer.Source = source;
         layer.Opacity = opacity;

@@ -30,7 +30,8 @@ public static class LauncherRoutes
         var currentVersion = Opt("--current-version", "0.1.3");
         var launcher = launcherDir is null ? null : Zip(launcherDir, "WiLauncher/", filler);
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-        var mode = "latest";
+        var mode = Opt("--mode", "latest");
+        if (!Modes.Contains(mode)) throw new ArgumentException("--mode must be one of: " + string.Join(", ", Modes));
 
         app.MapGet("/v3/launcher/catalog", (HttpRequest request) => Results.Json(new
         {
