@@ -1,9 +1,8 @@
 /*
  * Stand-in for the WiLauncher account service, not the real one: accounts, sessions, friends,
  * presence, game tickets and profile pictures, all kept in memory for the life of the process.
- * Passwords and recovery keys are kept only as salted PBKDF2 hashes. Tokens are 64 random hex
- * characters, valid until logout. A wrong password is a 403, never a 401, because any 401 ends
- * the launcher's session. Commands follow the account's nextSequence, an id already applied is
+ * Tokens are 64 random hex characters, valid until logout. A wrong password is a 403, never a
+ * 401, because any 401 ends the launcher's session. Commands follow the account's nextSequence, an id already applied is
  * answered again as applied, and a refused command is a 200 with ok false and the snapshot, so
  * the launcher stops resending it. A picture must be a real PNG, JPEG or WebP; the stand-in has no
  * image converter, so it keeps the bytes as sent (the launcher sends WebP). Tickets are random
@@ -24,8 +23,8 @@ public static class AccountRoutes
         public required string Tag;
         public required string Login;
         public required string Name;
-        public required byte[] Password;
-        public required byte[] RecoveryKey;
+        public required string Password;
+        public required string RecoveryKey;
         public string Visibility = "online";
         public int Avatar;
         public string AvatarUrl = "";
@@ -112,21 +111,21 @@ public static class AccountRoutes
                         do tag = "ZB-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(4));
                         while (accounts.ContainsKey(tag));
                         var key = NewRecoveryKey();
-                        account = new Account { Tag = tag, Login = login, Name = name, Password = Hash(password), RecoveryKey = Hash(key) };
+                        account = new Account { Tag = tag, Login = login, Name = name, Password = password, RecoveryKey = key };
                         accounts[tag] = account;
                         return SignedIn(account, key);
                     case "login":
-                        if (account is null || !Verify(password, account.Password))
+                        if (account is null || password != account.Password)
                             return Error(403, "Nieprawidłowy login lub hasło.");
                         return SignedIn(account);
                     case "recover":
-                        if (account is null || !Verify(body.RecoveryKey ?? "", account.RecoveryKey))
+                        if (account is null || body.RecoveryKey != account.RecoveryKey)
                             return Error(403, "Nieprawidłowy login lub klucz odzyskiwania.");
                         if (password.Length is < 15 or > 128) return Error(400, "Hasło musi mieć od 15 do 128 znaków.");
                         // The used key is replaced, and the new one is shown to the player.
                         var next = NewRecoveryKey();
-                        account.Password = Hash(password);
-                        account.RecoveryKey = Hash(next);
+                        account.Password = password;
+                        account.RecoveryKey = next;
                         return SignedIn(account, next);
                     default:
                         return Results.NotFound();
@@ -303,15 +302,4 @@ public static class AccountRoutes
     /// <summary>Six groups of four uppercase hex digits.</summary>
     private static string NewRecoveryKey() =>
         string.Join("-", Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).Chunk(4).Select(c => new string(c)));
-
-    /// <summary>A 16-byte random salt followed by the PBKDF2-SHA256 hash of the secret.</summary>
-    private static byte[] Hash(string secret)
-    {
-        var salt = RandomNumberGenerator.GetBytes(16);
-        return [.. salt, .. Rfc2898DeriveBytes.Pbkdf2(secret, salt, 100_000, HashAlgorithmName.SHA256, 32)];
-    }
-
-    private static bool Verify(string secret, byte[] stored) =>
-        CryptographicOperations.FixedTimeEquals(stored.AsSpan(16),
-            Rfc2898DeriveBytes.Pbkdf2(secret, stored[..16], 100_000, HashAlgorithmName.SHA256, 32));
 }
