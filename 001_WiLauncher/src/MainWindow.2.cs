@@ -170,6 +170,9 @@ public partial class MainWindow : Window
             double limitX=Math.Max(0,(crop.Source.Width*crop.BaseScale*crop.Zoom-crop.Side)/2), limitY=Math.Max(0,(crop.Source.Height*crop.BaseScale*crop.Zoom-crop.Side)/2);
             crop.OffsetX=Math.Clamp(crop.OffsetX,-limitX,limitX); crop.OffsetY=Math.Clamp(crop.OffsetY,-limitY,limitY);
             scale.ScaleX=scale.ScaleY=crop.Zoom; move.X=crop.OffsetX; move.Y=crop.OffsetY;
+            // A changed framing drops the bytes encoded for an earlier try, so a retry sends what
+            // is shown.
+            crop.Encoded=null;
             zoomLabel.Text=$"Zbliżenie · {crop.Zoom.ToString("0.0",System.Globalization.CultureInfo.GetCultureInfo("pl-PL"))}×";
         }
     }
@@ -219,7 +222,7 @@ public partial class MainWindow : Window
         try
         {
             // The ??= keeps the encoded bytes, so a retry after a failed upload re-sends the same
-            // image without encoding it again.
+            // image without encoding it again, unless Clamp dropped them for a new framing.
             crop.Encoded??=await Task.Run(()=>ExportAvatar(crop));
             // The account is checked again after encoding, because it could have changed during
             // the await.

@@ -200,12 +200,16 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Fades the old text out over half of DurFast, swaps in the new text, then fades back in.
-    /// Nothing happens when the value is already requested or already shown.
+    /// Nothing happens when the value is already requested; a value already shown only stops a
+    /// pending swap.
     /// </summary>
     private async void SetCounter(TextBlock block, string value)
     {
         var state = counterMotions.GetOrCreateValue(block);
-        if (state.Requested == value || block.Text == value) return;
+        if (state.Requested == value) return;
+        // A value already shown still takes a new epoch, so a fade-out pending for another value
+        // ends without writing it, and the text fades back in.
+        if (block.Text == value) { state.Requested = value; state.Epoch++; block.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(MotionMs("DurFast") / 2))); return; }
         state.Requested = value; var epoch = ++state.Epoch;
         // MinHeight is 1.4 times the font size, so a 20 px font gives 28, which keeps the row from
         // collapsing during the swap.

@@ -136,6 +136,8 @@ public partial class MainWindow {
         // subscriptions from being doubled.
         view.Loaded += (_, _) => {
             if (scene.HandlersAttached) return;
+            // A view added again becomes current again unless a newer scene has taken its place.
+            heroScene ??= scene;
             Deactivated += deactivate;
             ModalShade.IsVisibleChanged += modal;
             // The handlers are attached to the window with handledEventsToo, so pointer moves

@@ -210,10 +210,13 @@ public partial class MainWindow
             var observedStages = new HashSet<string>();
             // Ready alone is not enough: the wait also requires the stage receipt stage.json inside
             // the stage directory, which is written only when staging has completed.
+            // Each poll also records the transfer stage shown, for the report below.
             await SelfUpdateSmokeWait(() =>
-                launcherUpdatePhase == LauncherUpdatePhase.Ready && stagedLauncher is not null &&
-                File.Exists(Path.Combine(stagedLauncher.StageDirectory, "stage.json")),
-                "retry and complete verified staging", 150);
+            {
+                if (launcherTransfer?.Stage is { } stage) observedStages.Add(stage);
+                return launcherUpdatePhase == LauncherUpdatePhase.Ready && stagedLauncher is not null &&
+                    File.Exists(Path.Combine(stagedLauncher.StageDirectory, "stage.json"));
+            }, "retry and complete verified staging", 150);
             SelfUpdateSmokeReady(fixture);
             SelfUpdateSmokeRequire(!Directory.EnumerateFiles(stagedLauncher!.StageDirectory, "*.ready").Any(),
                 "ordinary smoke unexpectedly started an apply worker");

@@ -379,8 +379,8 @@ public partial class MainWindow : Window
         if (SidebarAvatarHost.Content is null || sidebarAvatarTag != profile.tag)
         {
             // Bumping every epoch stops loads already in flight from painting the previous
-            // account's photos.
-            foreach (var weak in avatarVisuals) if (weak.TryGetTarget(out var visual)) visual.Epoch++;
+            // account's photos; forgetting each URL lets the refresh below load it again.
+            foreach (var weak in avatarVisuals) if (weak.TryGetTarget(out var visual)) { visual.Epoch++; visual.Url = "\0"; }
             // An open crop dialog for a different profile is closed, but not during an upload.
             if (avatarCrop is not null && avatarCrop.Owner.Profile.tag != profile.tag && !avatarUploading) CloseModal(true);
             sidebarAvatarTag = profile.tag;

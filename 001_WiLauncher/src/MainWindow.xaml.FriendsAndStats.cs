@@ -118,10 +118,11 @@ public partial class MainWindow : Window
             // Empty groups are skipped, except friends, which always shows its heading and an
             // empty-state card.
             if (selected.Length == 0 && groups[g].Item1 != "friends") continue;
-            // The online-only filter applies to every group. Available players sort first, then by
-            // name, ignoring case. For example, Adam offline, Zosia online and bartek in game come
-            // out as bartek, Zosia, Adam.
+            // The typed name or identifier filter and the online-only filter apply to every group.
+            // Available players sort first, then by name, ignoring case. For example, Adam offline,
+            // Zosia online and bartek in game come out as bartek, Zosia, Adam.
             var visible = selected.Where(f => !friendsOnlineOnly || f.profile.status is "online" or "lobby" or "game")
+                .Where(f => f.profile.name.Contains(friendFilter, StringComparison.CurrentCultureIgnoreCase) || f.profile.tag.Contains(friendFilter, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(f => f.profile.status is "online" or "lobby" or "game" ? 0 : 1).ThenBy(f => f.profile.name, StringComparer.CurrentCultureIgnoreCase).ToArray();
             // The heading count is the number of rows after filtering, not the group's full size.
             var heading = Text(groups[g].Item2 + "  ·  " + visible.Length, 17, "Ink", FontWeights.Medium);
@@ -160,7 +161,7 @@ public partial class MainWindow : Window
                     {
                         MenuItem choice = new() { Header = option.Item2, Padding = new Thickness(13, 8, 13, 8) };
                         string kind = option.Item1;
-                        choice.Click += (_, _) => Social(kind, tag);
+                        choice.Click += async (_, _) => await Run(() => Social(kind, tag));
                         menu.Items.Add(choice);
                     }
                     // The menu opens on a normal click by setting its placement target and IsOpen,
@@ -192,8 +193,8 @@ public partial class MainWindow : Window
 
     private async Task Social(string kind, string target)
     {
-        // The status message is set only after the command completes; if Command throws, no
-        // message is shown.
+        // The status message is set only after the command completes; if Command throws, the
+        // caller's Run shows the error instead.
         await client.Command(kind, target);
         // An unknown kind still gets a generic confirmation.
         SetStatus(kind switch { "accept" => "Znajomy dodany. Możecie już zapraszać się do lobby w grze.", "reject" => "Prośba odrzucona.", "cancel" => "Prośba anulowana.", "remove" => "Gracz usunięty ze znajomych.", "block" => "Gracz zablokowany.", "unblock" => "Gracz odblokowany.", _ => "Zmiana zapisana." });
