@@ -121,14 +121,14 @@ public partial class MainWindow : Window
         ModalBody.Children.Add(Text("Wykadruj zdjęcie",22,"Ink",FontWeights.Medium));
         var intro=Text("Przeciągnij zdjęcie lub użyj strzałek. Ustaw zbliżenie i wybierz kadr, który zobaczą znajomi.",12,"Ink2"); intro.Margin=new(0,9,0,19); ModalBody.Children.Add(intro);
         var picture=new Image{Source=AvatarBitmap(source),Stretch=Stretch.Fill,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,Tag="crop",RenderTransformOrigin=new(.5,.5),IsHitTestVisible=false};
-        var viewport=new Grid{Width=280,Height=280,ClipToBounds=true,Background=(Brush)Theme.Brush("Hover"),Focusable=true,FocusVisualStyle=(Style)FindResource("KeyboardFocusVisual"),Cursor=Cursors.SizeAll,HorizontalAlignment=HorizontalAlignment.Center};
+        var viewport=new Grid{Width=280,Height=280,ClipToBounds=true,Background=Theme.Brush("Hover"),Focusable=true,FocusVisualStyle=(Style)FindResource("KeyboardFocusVisual"),Cursor=Cursors.SizeAll,HorizontalAlignment=HorizontalAlignment.Center};
         AutomationProperties.SetName(viewport,"Kadr avatara. Przesuwaj zdjęcie strzałkami; Shift przyspiesza przesuwanie.");
         viewport.Children.Add(picture);
         // Subtracting the 139-radius circle from the 280 square shades only the corners, so the
         // clear circle shows what the round avatar will contain.
         var overlay=new CombinedGeometry(GeometryCombineMode.Exclude,new RectangleGeometry(new(0,0,280,280)),new EllipseGeometry(new(140,140),139,139));
-        viewport.Children.Add(new Path{Data=overlay,Fill=(Brush)Theme.Brush("Overlay"),IsHitTestVisible=false});
-        viewport.Children.Add(new Ellipse{Stroke=(Brush)Theme.Brush("Surface"),StrokeThickness=1,Margin=new(1),IsHitTestVisible=false});
+        viewport.Children.Add(new Path{Data=overlay,Fill=Theme.Brush("Overlay"),IsHitTestVisible=false});
+        viewport.Children.Add(new Ellipse{Stroke=Theme.Brush("Surface"),StrokeThickness=1,Margin=new(1),IsHitTestVisible=false});
         ModalBody.Children.Add(viewport);
         var zoomLabel=Text("Zbliżenie · 1,0×",12,"Ink2"); zoomLabel.Margin=new(0,19,0,8); ModalBody.Children.Add(zoomLabel);
         var zoom=new Slider{Minimum=1,Maximum=3,Value=1,SmallChange=.05,LargeChange=.25,TickFrequency=.1,IsMoveToPointEnabled=true}; AutomationProperties.SetName(zoom,"Zbliżenie zdjęcia, od 1 do 3 razy"); ModalBody.Children.Add(zoom);
@@ -215,7 +215,7 @@ public partial class MainWindow : Window
         { crop.Error.Text="Konto zostało zmienione. Wybierz zdjęcie ponownie."; Announce(crop.Error,crop.Error.Text); return; }
         avatarUploading=true; crop.Error.Text=""; SetAvatarError(crop.Owner,""); crop.Save.Content="Zapisz avatar"; crop.Viewport.IsHitTestVisible=false; crop.ZoomSlider.IsEnabled=false;
         if(crop.Owner.UploadStatus!=null) {crop.Owner.UploadStatus.Text="Wysyłanie…";crop.Owner.UploadStatus.Visibility=Visibility.Visible; Announce(crop.Owner.UploadStatus,"Wysyłanie zdjęcia profilowego.");}
-        crop.Error.Foreground=(Brush)Theme.Brush("Ink3"); crop.Error.Text="Wysyłanie…"; Announce(crop.Error,crop.Error.Text);
+        crop.Error.Foreground=Theme.Brush("Ink3"); crop.Error.Text="Wysyłanie…"; Announce(crop.Error,crop.Error.Text);
         // The ring is started fire-and-forget with the current modal epoch, so it appears only if
         // this upload is still running in the same modal after the delay.
         int epoch=modalEpoch; _=ShowUploadRingAfterDelay(crop.Owner,epoch);
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
             await RefreshAvatar(crop.Owner,profile,true); RefreshSidebarAvatar();
             SetStatus("Zdjęcie profilowe zapisane.",false); CloseModal(false); AvatarSuccessPulse(crop.Owner);
         }
-        catch(Exception ex) {crop.Error.Foreground=(Brush)Theme.Brush("Danger");crop.Error.Text="Nie udało się zapisać zdjęcia. "+Friendly(ex); Announce(crop.Error,crop.Error.Text);crop.Save.Content="Spróbuj ponownie"; SetAvatarError(crop.Owner,"Zdjęcie nie zostało zmienione. Spróbuj ponownie.");}
+        catch(Exception ex) {crop.Error.Foreground=Theme.Brush("Danger");crop.Error.Text="Nie udało się zapisać zdjęcia. "+Friendly(ex); Announce(crop.Error,crop.Error.Text);crop.Save.Content="Spróbuj ponownie"; SetAvatarError(crop.Owner,"Zdjęcie nie zostało zmienione. Spróbuj ponownie.");}
         finally {avatarUploading=false;crop.Viewport.IsHitTestVisible=true;crop.ZoomSlider.IsEnabled=true;if(crop.Owner.Ring!=null) crop.Owner.Ring.Visibility=Visibility.Collapsed;if(crop.Owner.UploadStatus!=null) crop.Owner.UploadStatus.Visibility=Visibility.Collapsed;}
     }
     /// <summary>

@@ -157,7 +157,7 @@ public partial class MainWindow
                     "window layout changed account identity");
             }
 
-            ((ButtonBase)nav["settings"]).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            nav["settings"].RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // The settings button has just been clicked through its routed Click event; the delay
             // and UpdateLayout let the page render before checking that it opened scrolled to the
             // top.
@@ -380,10 +380,10 @@ public partial class MainWindow
         // The screen point is packed with Y in the high 16 bits and X in the low 16 bits, and
         // masking keeps negative coordinates as 16-bit two's-complement values. For example,
         // (100.4, 200.6) rounds to (100, 201), which gives 201×65536+100 = 13172836.
-        var lParam = unchecked((int)(((int)Math.Round(point.Y) & 0xffff) << 16 |
-            ((int)Math.Round(point.X) & 0xffff)));
+        var lParam = unchecked(((int)Math.Round(point.Y) & 0xffff) << 16 |
+            ((int)Math.Round(point.X) & 0xffff));
         var hit = WindowFrameNative.SendMessage(new WindowInteropHelper(this).Handle,
-            WindowFrameNative.WM_NCHITTEST, IntPtr.Zero, (IntPtr)lParam);
+            WindowFrameNative.WM_NCHITTEST, IntPtr.Zero, lParam);
         WindowFrameCheck(hit.ToInt64() == WindowFrameNative.HTCLIENT,
             name + " falls into a native drag/resize area instead of HTCLIENT: " + hit);
     }

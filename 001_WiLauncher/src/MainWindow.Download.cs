@@ -83,7 +83,7 @@ public partial class MainWindow
 
         var title = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
         downloadHeading = Text("WigoPoly", 20, "Ink", FontWeights.SemiBold);
-        downloadSubtitle = Text("", 12, "Ink2") as TextBlock;
+        downloadSubtitle = Text("", 12, "Ink2");
         downloadSubtitle!.Margin = new Thickness(0, 5, 10, 0);
         title.Children.Add(downloadHeading);
         title.Children.Add(downloadSubtitle);
@@ -619,7 +619,7 @@ public partial class MainWindow
                 "a download information element is not visible");
             // Bounds are mapped into panel coordinates, and the half-pixel margin tolerates layout
             // rounding at the edges.
-            var bounds = ((Visual)element!).TransformToAncestor(panel)
+            var bounds = element!.TransformToAncestor(panel)
                 .TransformBounds(new Rect(0, 0, element.ActualWidth, element.ActualHeight));
             DownloadSmokeCheck(bounds.Left >= -.5 && bounds.Top >= -.5 &&
                 bounds.Right <= panel.ActualWidth + .5 &&
