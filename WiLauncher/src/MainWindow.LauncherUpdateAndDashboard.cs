@@ -425,9 +425,9 @@ public partial class MainWindow : Window
         libraryCrew.Columns = empty ? 1 : 3;
         if (empty)
         {
-            var empty_card = new Border { Width = 68, Height = 68, CornerRadius = new CornerRadius(34), Background = Theme.Brush("Surface"), Child = Theme.Icon("users", 30, Theme.Brush("Lavender")), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-            AutomationProperties.SetName(empty_card, account is null ? "Znajomi po zalogowaniu" : "Brak dodanych znajomych");
-            libraryCrew.Children.Add(empty_card);
+            var emptyCard = new Border { Width = 68, Height = 68, CornerRadius = new CornerRadius(34), Background = Theme.Brush("Surface"), Child = Theme.Icon("users", 30, Theme.Brush("Lavender")), HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            AutomationProperties.SetName(emptyCard, account is null ? "Znajomi po zalogowaniu" : "Brak dodanych znajomych");
+            libraryCrew.Children.Add(emptyCard);
             return;
         }
         foreach (var friend in crew!.Take(3))

@@ -43,7 +43,7 @@ using Color = System.Windows.Media.Color;
 using Media = System.Windows.Media;
 using Rgba32 = SixLabors.ImageSharp.PixelFormats.Rgba32;
 using ImagesImage = SixLabors.ImageSharp.Image;
-using ImagesImage2 = SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>;
+using RgbaImage = SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>;
 using ImagesWebp = SixLabors.ImageSharp.Formats.Webp.WebpEncoder;
 using ImagesProcessing = SixLabors.ImageSharp.Processing;
 using ImagesMetadata = SixLabors.ImageSharp.Metadata.Profiles;
@@ -52,7 +52,7 @@ namespace WiLauncher;
 
 public partial class MainWindow : Window
 {
-    static ImagesImage2 DecodeAvatar(byte[] data)
+    static RgbaImage DecodeAvatar(byte[] data)
     {
         // The size check runs before any parsing, so an oversized file is rejected without being
         // decoded.
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         catch(Exception ex) {SetAvatarError(owner,ex is InvalidDataException?ex.Message:"Nie można otworzyć zdjęcia. Wybierz inny plik.");}
         finally {avatarSelecting=false;}
     }
-    void OpenAvatarCrop(AvatarVisual owner,ImagesImage2 source)
+    void OpenAvatarCrop(AvatarVisual owner,RgbaImage source)
     {
         // Any earlier crop is disposed before its modal content is replaced.
         avatarCrop?.Dispose(); authError=null; ModalBody.Children.Clear();

@@ -32,14 +32,14 @@ public partial class MainWindow
     /// <summary>
     /// Bounds of element in the coordinates of ancestor, which must contain it.
     /// </summary>
-    private static Rect VariantBBounds(FrameworkElement element, FrameworkElement ancestor) =>
+    private static Rect BoundsIn(FrameworkElement element, FrameworkElement ancestor) =>
         element.TransformToAncestor(ancestor).TransformBounds(new Rect(element.RenderSize));
 
     /// <summary>
     /// Formats a rectangle as [left,top,right,bottom] with invariant digits, like the report's
     /// INFO lines.
     /// </summary>
-    private static string VariantBRect(Rect rect) =>
+    private static string RectText(Rect rect) =>
         string.Create(CultureInfo.InvariantCulture, $"[{rect.Left:0.##},{rect.Top:0.##},{rect.Right:0.##},{rect.Bottom:0.##}]");
 
     /// <summary>
@@ -192,21 +192,21 @@ public partial class MainWindow
                     RenderPage();
                     await Capture(destination, $"variant-b-{name}-{width:0}x{height:0}.png");
                     var root = (FrameworkElement)Content;
-                    var bar = VariantBBounds(WindowCaptionBar, root);
-                    var navigation = VariantBBounds(Navigation, root);
-                    var scroll = VariantBBounds(PageScroll, root);
+                    var bar = BoundsIn(WindowCaptionBar, root);
+                    var navigation = BoundsIn(Navigation, root);
+                    var scroll = BoundsIn(PageScroll, root);
                     var inside = new Rect(-1, -1, root.ActualWidth + 2, root.ActualHeight + 2);
                     SmokeRequire(inside.Contains(bar) && inside.Contains(navigation) && inside.Contains(scroll) &&
-                        inside.Contains(VariantBBounds(StatusLine, root)), $"{name} at {width:0}x{height:0} leaves the window");
-                    SmokeRequire(!VariantBOverlap(scroll, bar) && !VariantBOverlap(scroll, navigation),
-                        $"{name} at {width:0}x{height:0}: page {VariantBRect(scroll)} overlaps caption {VariantBRect(bar)} or navigation {VariantBRect(navigation)}");
+                        inside.Contains(BoundsIn(StatusLine, root)), $"{name} at {width:0}x{height:0} leaves the window");
+                    SmokeRequire(!Overlaps(scroll, bar) && !Overlaps(scroll, navigation),
+                        $"{name} at {width:0}x{height:0}: page {RectText(scroll)} overlaps caption {RectText(bar)} or navigation {RectText(navigation)}");
                     foreach (var section in PageBody.Children.OfType<FrameworkElement>())
                     {
-                        var bounds = VariantBBounds(section, PageBody);
+                        var bounds = BoundsIn(section, PageBody);
                         SmokeRequire(bounds.Left >= -1 && bounds.Right <= PageBody.ActualWidth + 1,
-                            $"{name} at {width:0}x{height:0}: section {VariantBRect(bounds)} is wider than the page");
+                            $"{name} at {width:0}x{height:0}: section {RectText(bounds)} is wider than the page");
                     }
-                    report.AppendLine($"PASS: {name} at {width:0}x{height:0}: caption {VariantBRect(bar)}, navigation {VariantBRect(navigation)}, page {VariantBRect(scroll)}.");
+                    report.AppendLine($"PASS: {name} at {width:0}x{height:0}: caption {RectText(bar)}, navigation {RectText(navigation)}, page {RectText(scroll)}.");
                 }
             File.WriteAllText(Path.Combine(destination, "variant-b-result.txt"), report.ToString());
         }
@@ -222,7 +222,7 @@ public partial class MainWindow
     /// <summary>
     /// Overlaps of one DIP or less count as touching edges.
     /// </summary>
-    private static bool VariantBOverlap(Rect first, Rect second)
+    private static bool Overlaps(Rect first, Rect second)
     {
         var common = Rect.Intersect(first, second);
         return !common.IsEmpty && common.Width > 1 && common.Height > 1;

@@ -356,9 +356,9 @@ public partial class MainWindow
         }
         WindowFrameCaptionHit(AccountButton, "account");
         WindowFrameCaptionHit(InvitesButton, "friends/invites");
-        var actions = VariantBBounds(WindowCaptionControls, WindowCaptionBar);
-        var account = VariantBBounds(AccountButton, WindowCaptionBar);
-        var invites = VariantBBounds(InvitesButton, WindowCaptionBar);
+        var actions = BoundsIn(WindowCaptionControls, WindowCaptionBar);
+        var account = BoundsIn(AccountButton, WindowCaptionBar);
+        var invites = BoundsIn(InvitesButton, WindowCaptionBar);
         WindowFrameCheck(actions.Left >= -1 && actions.Right <= WindowCaptionBar.ActualWidth + 1 &&
             actions.Top >= -1 && actions.Bottom <= WindowTopBarHeight + 1,
             "caption controls overflow the custom top bar");
@@ -396,8 +396,8 @@ public partial class MainWindow
     private void WindowFramePadding()
     {
         var root = (FrameworkElement)Content;
-        var bar = VariantBBounds(WindowCaptionBar, root);
-        var scroll = VariantBBounds(PageScroll, root);
+        var bar = BoundsIn(WindowCaptionBar, root);
+        var scroll = BoundsIn(PageScroll, root);
         WindowFrameCheck(bar.Top >= -1 && scroll.Top >= bar.Bottom - 1,
             "page content overlaps the title controls");
         WindowFrameCheck(PageBody.Margin.Left >= 20 && PageBody.Margin.Right >= 20 &&
@@ -484,7 +484,7 @@ public partial class MainWindow
             var actual = new Rect(window.Left + box.Left, window.Top + box.Top,
                 box.Right - box.Left, box.Bottom - box.Top);
             WindowFrameMatchWorkArea(actual, expected, "actual native window region");
-            report.AppendLine("PASS: actual native clipping region matches rcWork: " + VariantBRect(actual));
+            report.AppendLine("PASS: actual native clipping region matches rcWork: " + RectText(actual));
         }
         finally
         {
@@ -511,9 +511,9 @@ public partial class MainWindow
             var bounds = WindowFrameScreenBounds(item.Element);
             WindowFrameCheck(bounds.Left >= expected.Left - 2 && bounds.Top >= expected.Top - 2 &&
                 bounds.Right <= expected.Right + 2 && bounds.Bottom <= expected.Bottom + 2,
-                item.Name + " is clipped outside the work area: " + VariantBRect(bounds));
+                item.Name + " is clipped outside the work area: " + RectText(bounds));
         }
-        report.AppendLine("PASS: WPF content root matches rcWork and caption, navigation, account and bottom status remain inside it: " + VariantBRect(content));
+        report.AppendLine("PASS: WPF content root matches rcWork and caption, navigation, account and bottom status remain inside it: " + RectText(content));
     }
 
     /// <summary>
@@ -533,7 +533,7 @@ public partial class MainWindow
             Math.Abs(actual.Top - expected.Top) <= 2 &&
             Math.Abs(actual.Right - expected.Right) <= 2 &&
             Math.Abs(actual.Bottom - expected.Bottom) <= 2,
-            name + " does not match rcWork: " + VariantBRect(actual) + "; expected " + VariantBRect(expected));
+            name + " does not match rcWork: " + RectText(actual) + "; expected " + RectText(expected));
     }
 
     /// <summary>
